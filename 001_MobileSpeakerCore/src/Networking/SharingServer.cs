@@ -150,7 +150,7 @@ public sealed partial class SharingServer : IAsyncDisposable
     private void PublishState(string? message = null)
     {
         if (Volatile.Read(ref disposed) != 0) { return; }
-        StateChanged?.Invoke(ConnectedCount > 0 ? SharingState.Sharing : SharingState.WaitingForReceiver, message);
+        StateChanged?.Invoke(ConnectedCount > 0 ? SharingState.Connected : SharingState.Waiting, message);
     }
 
     private bool AddSession(Session session)
@@ -189,7 +189,7 @@ public sealed partial class SharingServer : IAsyncDisposable
                 var hello = await channel.ReadAsync(handshake.Token).ConfigureAwait(false);
                 // The limiter is checked before the code so a locked-out address is rejected even
                 // with the right code, and that attempt still counts as a failure.
-                if (hello.Type != 1 || !limiter.Allowed(ip, AudioClock.Now) || !Wire.ValidHello(hello.Payload.Span, Code, transport is null ? "usb" : "udp"))
+                if (hello.Type != 1 || !limiter.Allowed(ip, AudioClock.Now) || !Wire.ValidHello(hello.Payload, Code, transport is null ? "usb" : "udp"))
                 {
                     limiter.Failed(ip, AudioClock.Now);
                     await channel.WriteAsync(4, Wire.ErrorJson("bad_code"), handshake.Token).ConfigureAwait(false);
