@@ -161,7 +161,7 @@ public static class LocalMuteDiagnostics
         try
         {
             NativeAudio.Check(device.GetId(out var id));
-            using var guard = MuteGuard.Start(id);
+            using var guard = MuteGuard.Start(id, CancellationToken.None);
             Console.WriteLine("MUTE_READY");
             Console.Out.Flush();
             // The owner exits on its own after 15 seconds or once the guard goes inactive; without
