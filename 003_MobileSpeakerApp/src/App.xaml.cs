@@ -78,7 +78,7 @@ public partial class App : Application
             {
                 try
                 {
-                    await ReleaseUpdater.LaunchHelperAsync(e.Args[1]);
+                    await ReleaseUpdater.LaunchHelperAsync(e.Args[1], CancellationToken.None);
                     Shutdown(0);
                 }
                 catch

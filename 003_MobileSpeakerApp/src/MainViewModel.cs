@@ -25,7 +25,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
     private readonly SemaphoreSlim usbCheckGate = new(1, 1);
     private SharingServer? server;
     private UsbFallback? usb;
-    private SharingState state = SharingState.Failed;
+    private SharingState state = SharingState.Stopped;
     private string? error;
     private bool busy, disposed;
     private string? currentUri;
@@ -40,10 +40,10 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
     public string? OutputId { get; set; }
     public System.Net.IPAddress? AdapterAddress { get; set; }
     public SharingState State { get => state; private set { state = value; Changed(); Changed(nameof(ButtonText)); Changed(nameof(IsSharing)); } }
-    public bool IsSharing => intent.Requested || State != SharingState.Failed;
+    public bool IsSharing => intent.Requested || State != SharingState.Stopped;
     public string? ManualDetails { get; private set; } = "";
-    public string PairingTitle => ConnectedCount > 0 ? "Add iPhone" : hasConnected ? "Reconnecting" : Mode == ConnectionMode.USB ? "Scan to pair" : "Scan to listen";
-    public string PairingHint => Mode == ConnectionMode.Wireless && server != null && !server.IsLanAvailable ? "Waiting for Wi-Fi or Ethernet." : hasConnected && ConnectedCount == 0 ? "Reconnecting automatically to your iPhones." : Mode == ConnectionMode.USB ? "Choose USB on your iPhone, then scan." : "Choose Wi-Fi on your iPhone, then scan.";
+    public string PairingTitle => ConnectedCount > 0 ? "Add iPhone" : hasConnected ? "Reconnecting" : Mode == ConnectionMode.Usb ? "Scan to pair" : "Scan to listen";
+    public string PairingHint => Mode == ConnectionMode.Wifi && server != null && !server.IsLanAvailable ? "Waiting for Wi-Fi or Ethernet." : hasConnected && ConnectedCount == 0 ? "Reconnecting automatically to your iPhones." : Mode == ConnectionMode.Usb ? "Choose USB on your iPhone, then scan." : "Choose Wi-Fi on your iPhone, then scan.";
     public bool Busy { get => busy; private set { busy = value; Changed(); } }
     public string? Error { get => error; private set { error = value; Changed(); } }
     public string ButtonText => IsSharing ? "Stop sharing" : "Start sharing";
@@ -81,7 +81,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
         usbGeneration++;
         intent.Start(Mode);
         hasConnected = false;
-        State = SharingState.Starting;
+        State = SharingState.Waiting;
         await actions.WaitAsync();
         Busy = true;
         Error = null;
@@ -99,16 +99,16 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
             // The code was captured above. If the intent was stopped, suspended or restarted with
             // a new code meanwhile, no server is built.
             if (!intent.CanConnect || intent.Code != code || disposed) return;
-            server = new SharingServer(System.Net.IPAddress.Loopback, () => new WasapiLoopbackSource(OutputId, log, Playback), new ClockedSender(log), log, code, false, !controlledModes || Mode == ConnectionMode.USB);
+            server = new SharingServer(System.Net.IPAddress.Loopback, () => new WasapiLoopbackSource(OutputId, log, Playback), new ClockedSender(log), log, code, false, !controlledModes || Mode == ConnectionMode.Usb);
             // The local copy lets the handler tell later which server raised the event, after the
             // field has been replaced or cleared.
             var created = server;
             server.StateChanged += (next, message) => OnStateChanged(created, next, message);
             UpdatePairing();
             server.Start();
-            State = SharingState.Starting;
+            State = SharingState.Waiting;
             Error = null;
-            if (probeUsb && (!controlledModes || Mode == ConnectionMode.USB))
+            if (probeUsb && (!controlledModes || Mode == ConnectionMode.Usb))
             {
                 usb = new UsbFallback(server, log, null);
                 var fallback = usb;
@@ -154,7 +154,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
             // disposed. Either cancellation is swallowed below.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(usbChecks.Token);
             deadline.CancelAfter(TimeSpan.FromSeconds(2));
-            var device = await Task.Run(async () => await UsbFallback.CheckAsync(log, null, deadline.Token));
+            var device = await Task.Run(async () => await UsbFallback.CheckSupportAsync(new UsbMuxClient().ListAsync, AppleUsbSetup.ServiceInstalled, deadline.Token));
             // A start or a transport close during the check bumps the generation, which makes this
             // result stale.
             if (disposed || generation != usbGeneration) return;
@@ -182,17 +182,17 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
             // Events from a server that is no longer current are ignored, as are events while
             // sharing is stopped or suspended.
             if (disposed || server != source || !intent.CanConnect) return;
-            // A failure tears the transport down but keeps the intent. The view stays in Starting
+            // A failure tears the transport down but keeps the intent. The view stays in Waiting
             // until a network check rebuilds the server.
-            if (next == SharingState.Failed) await RecoverAsync(message, source);
+            if (next == SharingState.Stopped) await RecoverAsync(message, source);
             else
             {
                 ConnectedCount = source!.ConnectedCount;
                 Changed(nameof(ConnectedCount));
                 if (ConnectedCount > 0) hasConnected = true;
-                // Failed is reserved for "not sharing". While requested, a server with no
-                // listeners shows as Starting.
-                State = ConnectedCount > 0 ? SharingState.Connected : SharingState.Starting;
+                // Stopped is reserved for "not sharing". While requested, a server with no
+                // listeners shows as Waiting.
+                State = ConnectedCount > 0 ? SharingState.Connected : SharingState.Waiting;
                 if (message != null) Error = message; else if (next == SharingState.Connected) Error = null;
             }
         });
@@ -222,8 +222,8 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
     {
         var current = server;
         if (current is null || !enableNetworking) return;
-        // In controlled modes, any mode other than Wireless turns the LAN listener off.
-        if (controlledModes && Mode != ConnectionMode.Wireless)
+        // In controlled modes, any mode other than Wifi turns the LAN listener off.
+        if (controlledModes && Mode != ConnectionMode.Wifi)
         {
             await current.ConfigureLanAsync(null);
             return;
@@ -243,7 +243,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
         catch (Exception e)
         {
             log.Failure("lan_setup_failed", e);
-            if (Mode == ConnectionMode.Wireless) Error = controlledModes ? "Wi-Fi couldn't start. Check the selected network and try again." : "Wi-Fi couldn't start. USB is still available.";
+            if (Mode == ConnectionMode.Wifi) Error = controlledModes ? "Wi-Fi couldn't start. Check the selected network and try again." : "Wi-Fi couldn't start. USB is still available.";
         }
         finally
         {
@@ -253,13 +253,13 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
     private void UpdatePairing()
     {
         if (server is null) return;
-        // USB pairs over loopback. Wireless has no URI until a LAN address exists, which clears
+        // USB pairs over loopback. Wi-Fi has no URI until a LAN address exists, which clears
         // the QR code.
-        var uri = Mode == ConnectionMode.USB ? Wire.PairingUri(System.Net.IPAddress.Loopback, server.Code) : server.IsLanAvailable ? server.PairingUri : null;
+        var uri = Mode == ConnectionMode.Usb ? Wire.PairingUri(System.Net.IPAddress.Loopback, server.Code) : server.IsLanAvailable ? server.PairingUri : null;
         // The QR code is rebuilt only when the URI changes.
         if (currentUri != uri) { currentUri = uri; Qr = uri is null ? null : MakeQr(uri, (int)(208 * dpiScale)); Changed(nameof(Qr)); }
         var code = "Pairing code: " + server.Code;
-        ManualDetails = Mode == ConnectionMode.USB ? code : server.IsLanAvailable ? $"{server.Address}   {server.Code}" : "";
+        ManualDetails = Mode == ConnectionMode.Usb ? code : server.IsLanAvailable ? $"{server.Address}   {server.Code}" : "";
         Changed(nameof(ManualDetails)); Changed(nameof(PairingHint));
     }
     public async Task SuspendAsync()
@@ -285,7 +285,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
             await CloseTransportAsync(false);
             if (intent.Requested)
             {
-                State = SharingState.Starting;
+                State = SharingState.Waiting;
                 Error = message;
             }
         }
@@ -309,15 +309,15 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
         oldUsb?.Cancel();
         if (oldUsb != null) await oldUsb.DisposeAsync();
         ConnectedCount = 0; Changed(nameof(ConnectedCount));
-        UsbState = UsbFallbackState.Ready;
+        UsbState = UsbFallbackState.Checking;
         UsbDevices = [];
         Changed(nameof(UsbState));
         Changed(nameof(UsbDevices));
         UsbAvailable = false;
         Changed(nameof(UsbAvailable));
-        // Recovery keeps the requested state visible as Starting. StopAsync overrides it with
-        // Failed afterwards.
-        if (intent.Requested) State = SharingState.Starting;
+        // Recovery keeps the requested state visible as Waiting. StopAsync overrides it with
+        // Stopped afterwards.
+        if (intent.Requested) State = SharingState.Waiting;
     }
     public async Task StopAsync(string? message = null)
     {
@@ -331,13 +331,13 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
             await CloseTransportAsync(true);
             hasConnected = false;
             Qr = null; currentUri = null; ManualDetails = ""; Changed(nameof(Qr)); Changed(nameof(ManualDetails));
-            State = SharingState.Failed;
+            State = SharingState.Stopped;
             Error = message;
         }
         catch (Exception e)
         {
             log.Failure("stop_failed", e);
-            State = SharingState.Failed;
+            State = SharingState.Stopped;
             Error = "Sharing stopped. Reopen Mobile Speaker to try again.";
         }
         finally { Busy = false; actions.Release(); }

@@ -9,11 +9,9 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using MobileSpeaker.App.Infrastructure;
 using MobileSpeaker.Core.Diagnostics;
 using MobileSpeaker.Core.Networking;
 using MobileSpeaker.Core.Protocol;
-using MobileSpeaker.Core.Streaming;
 using MobileSpeaker.Windows.Usb;
 using MobileSpeaker.Windows.Networking;
 using Microsoft.Win32;
@@ -40,7 +38,7 @@ public partial class MainWindow : Window
     InitializeComponent();
     this.log = log;
     this.preview = preview; controlled = controlledModel is not null;
-    model = controlledModel ?? new(log, remoteMetrics: true, networkSurface: true, ownsRemote: false);
+    model = controlledModel ?? new(log, probeUsb: true, enableNetworking: true, controlledModes: false);
     model.PropertyChanged += ModelChanged;
     // Saved settings are applied only in a normal run, so preview and externally driven windows
     // never read or overwrite the user's file.
@@ -59,18 +57,18 @@ public partial class MainWindow : Window
   }
 
   private void ModelChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-  { if (model.UsbState != UsbFallbackState.NotInstalled) setupMessage = null; Refresh(); }
+  { if (model.UsbState != UsbFallbackState.MissingSupport) setupMessage = null; Refresh(); }
 
   private void Refresh()
   {
     // Leaving sharing ends any add-device session, so the next share does not open straight onto
     // the pairing panel.
-    if (model.State == SharingState.Idle) addingDevice = false;
+    if (model.State == SharingState.Stopped) addingDevice = false;
     // While connected, the pairing panel is shown again only while the user is adding another
     // device.
-    var showReady = model.State == SharingState.Listening || (model.State == SharingState.Connected && addingDevice);
+    var showReady = model.State == SharingState.Waiting || (model.State == SharingState.Connected && addingDevice);
     var guided = IsUsbGuided; var usb = UsbSetupFlow.For(model.UsbState, model.UsbDevices.Count);
-    ReadyPanel.Visibility = model.State == SharingState.Idle || guided ? Visibility.Visible : Visibility.Collapsed;
+    ReadyPanel.Visibility = model.State == SharingState.Stopped || guided ? Visibility.Visible : Visibility.Collapsed;
     ReadyTitle.Text = guided ? usb.Title : "Ready to share"; ReadyHint.Text = guided ? setupMessage ?? usb.Hint : ""; ReadyHint.Visibility = guided ? Visibility.Visible : Visibility.Collapsed;
     DoneGuidedButton.Visibility = guided && addingDevice && model.ConnectedCount > 0 ? Visibility.Visible : Visibility.Collapsed;
     PairingPanel.Visibility = showReady && !guided ? Visibility.Visible : Visibility.Collapsed;
@@ -113,7 +111,7 @@ public partial class MainWindow : Window
   /// USB setup guidance replaces the pairing screen whenever sharing is idle in USB mode, and while
   /// listening or adding a device only until UsbSetupFlow reports that pairing is possible.
   /// </summary>
-  private bool IsUsbGuided => model.Mode == ConnectionMode.Usb && (model.State == SharingState.Idle || ((model.State == SharingState.Listening || addingDevice) && !UsbSetupFlow.CanPair(model.UsbState, model.UsbDevices.Count)));
+  private bool IsUsbGuided => model.Mode == ConnectionMode.Usb && (model.State == SharingState.Stopped || ((model.State == SharingState.Waiting || addingDevice) && !UsbSetupFlow.CanPair(model.UsbState, model.UsbDevices.Count)));
 
   private void Mode_Changed(object sender, RoutedEventArgs e)
   {
@@ -144,7 +142,7 @@ public partial class MainWindow : Window
     }
     // In preview, the button only flips between idle and listening with a sample pairing URI;
     // nothing is shared.
-    if (preview) { model.SetPreview(model.IsSharing ? SharingState.Idle : SharingState.Listening, previewUri ?? Wire.PairingUri(System.Net.IPAddress.Loopback, Wire.NewCode()), "Design preview"); return; }
+    if (preview) { model.SetPreview(model.IsSharing ? SharingState.Stopped : SharingState.Waiting, previewUri ?? Wire.PairingUri(System.Net.IPAddress.Loopback, Wire.NewCode()), "Design preview"); return; }
     if (IsUsbGuided)
     {
       // Guards against a second click while a guided check is still awaiting; Refresh also
@@ -161,17 +159,17 @@ public partial class MainWindow : Window
         // The action is recomputed after the fresh check and must still match what the button
         // showed when clicked. Otherwise the user would get a step they never saw offered.
         var action = UsbSetupFlow.For(model.UsbState, model.UsbDevices.Count).Action; if (action != requested) return;
-        if (action == UsbSetupAction.OpenAppleStore)
+        if (action == UsbSetupAction.Install)
         {
           var launch = AppleUsbSetup.OpenStore();
           setupMessage = launch == AppleStoreLaunch.Failed
               ? "Couldn't open Microsoft Store. Open it from Start and search for Apple Devices." : "Finish installing Apple Devices, then open it once. We'll check again automatically.";
           Refresh(); return;
         }
-        if (action == UsbSetupAction.OpenSupport) { if (!AppleUsbSetup.TryOpen("https://support.apple.com/102347")) setupMessage = "Open support.apple.com and search for Apple Mobile Device Service."; Refresh(); return; }
-        // Only InitiateSharing falls through to the toggle below; every other guided action,
+        if (action == UsbSetupAction.Repair) { if (!AppleUsbSetup.TryOpen("https://support.apple.com/102347")) setupMessage = "Open support.apple.com and search for Apple Mobile Device Service."; Refresh(); return; }
+        // Only Start falls through to the toggle below; every other guided action,
         // including None, ends here.
-        if (action != UsbSetupAction.InitiateSharing) return;
+        if (action != UsbSetupAction.Start) return;
       }
       finally { setupActing = false; Refresh(); }
     }
@@ -266,8 +264,8 @@ public partial class MainWindow : Window
     ContentRendered -= RenderPreviews;
     var directory = Path.Combine(AppContext.BaseDirectory, "preview"); Directory.CreateDirectory(directory);
     var code = Wire.NewCode(); var network = await Task.Run(NetworkAdapters.List); var address = NetworkAdapters.Default(network)?.Address ?? IPAddress.Loopback; previewUri = Wire.PairingUri(address, code);
-    model.SetUsbPreview(UsbFallbackState.Installed, [new UsbDevice(1, "iPhone")]);
-    foreach (var state in new[] { (SharingState.Idle, "Stopped", false), (SharingState.Listening, "Waiting", false), (SharingState.Connected, "Connected", false), (SharingState.Connected, "Add-iPhone", true) })
+    model.SetUsbPreview(UsbFallbackState.Waiting, [new UsbDevice(1, "iPhone")]);
+    foreach (var state in new[] { (SharingState.Stopped, "Stopped", false), (SharingState.Waiting, "Waiting", false), (SharingState.Connected, "Connected", false), (SharingState.Connected, "Add-iPhone", true) })
     {
       // Yielding at Render priority lets layout and rendering catch up with Refresh before the
       // bitmap is captured.
@@ -278,14 +276,14 @@ public partial class MainWindow : Window
       var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using var file = File.Create(Path.Combine(directory, state.Item2 + ".png")); encoder.Save(file);
     }
     addingDevice = false;
-    foreach (var state in new[] { UsbFallbackState.Checking, UsbFallbackState.NotInstalled, UsbFallbackState.NetworkingDisabled, UsbFallbackState.Installed })
+    foreach (var state in new[] { UsbFallbackState.Checking, UsbFallbackState.MissingSupport, UsbFallbackState.SupportNotReady, UsbFallbackState.Waiting })
     {
-      model.SetPreview(SharingState.Idle, previewUri!, "Design preview"); model.SetUsbPreview(state, Array.Empty<UsbDevice>()); Refresh(); await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render); UpdateLayout();
+      model.SetPreview(SharingState.Stopped, previewUri!, "Design preview"); model.SetUsbPreview(state, Array.Empty<UsbDevice>()); Refresh(); await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render); UpdateLayout();
       var content = (FrameworkElement)Content; var bitmap = new RenderTargetBitmap((int)content.ActualWidth, (int)content.ActualHeight, 96, 96, PixelFormats.Pbgra32); bitmap.Render(content);
       var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap)); using var file = File.Create(Path.Combine(directory, $"Guided-{state}.png")); encoder.Save(file);
     }
-    model.SetPreview(SharingState.Listening, Wire.PairingUri(address, code), $"{address}   {code}");
-    foreach (var state in new[] { UsbFallbackState.Checking, UsbFallbackState.NotInstalled, UsbFallbackState.NetworkingDisabled, UsbFallbackState.Installed, UsbFallbackState.Multiple }) { model.SetUsbPreview(state, state == UsbFallbackState.Multiple ? new[] { new UsbDevice(1, "iPhone"), new UsbDevice(2, "Second iPhone") } : Array.Empty<UsbDevice>()); var window = new UsbWindow(model) { Owner = this }; window.Show(); await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render); window.UpdateLayout(); var dialogContent = (FrameworkElement)window.Content; var dialogBitmap = new RenderTargetBitmap((int)dialogContent.ActualWidth, (int)dialogContent.ActualHeight, 96, 96, PixelFormats.Pbgra32); dialogBitmap.Render(dialogContent); var dialogEncoder = new PngBitmapEncoder(); dialogEncoder.Frames.Add(BitmapFrame.Create(dialogBitmap)); using var dialogFile = File.Create(Path.Combine(directory, $"Usb-{state}.png")); dialogEncoder.Save(dialogFile); window.Close(); }
+    model.SetPreview(SharingState.Waiting, Wire.PairingUri(address, code), $"{address}   {code}");
+    foreach (var state in new[] { UsbFallbackState.Checking, UsbFallbackState.MissingSupport, UsbFallbackState.SupportNotReady, UsbFallbackState.Waiting, UsbFallbackState.ChooseDevice }) { model.SetUsbPreview(state, state == UsbFallbackState.ChooseDevice ? new[] { new UsbDevice(1, "iPhone"), new UsbDevice(2, "Second iPhone") } : Array.Empty<UsbDevice>()); var window = new UsbWindow(model) { Owner = this }; window.Show(); await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render); window.UpdateLayout(); var dialogContent = (FrameworkElement)window.Content; var dialogBitmap = new RenderTargetBitmap((int)dialogContent.ActualWidth, (int)dialogContent.ActualHeight, 96, 96, PixelFormats.Pbgra32); dialogBitmap.Render(dialogContent); var dialogEncoder = new PngBitmapEncoder(); dialogEncoder.Frames.Add(BitmapFrame.Create(dialogBitmap)); using var dialogFile = File.Create(Path.Combine(directory, $"Usb-{state}.png")); dialogEncoder.Save(dialogFile); window.Close(); }
     var settings = await SettingsWindow.CreateAsync(null, null); settings.Owner = this; settings.Show(); await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.Render); settings.UpdateLayout();
     var panel = (FrameworkElement)settings.Content; var settingsBitmap = new RenderTargetBitmap((int)panel.ActualWidth, (int)panel.ActualHeight, 96, 96, PixelFormats.Pbgra32); settingsBitmap.Render(panel);
     var settingsEncoder = new PngBitmapEncoder(); settingsEncoder.Frames.Add(BitmapFrame.Create(settingsBitmap)); using var settingsFile = File.Create(Path.Combine(directory, "Settings.png")); settingsEncoder.Save(settingsFile);

@@ -7,7 +7,7 @@ namespace MobileSpeaker.App;
 internal static class ReleaseUpdater
 {
     public static GitHubReleases CreateClient()
-        => new(PublicKey, source: UpdateSource.DownloadMirror);
+        => new(PublicKey, source: UpdateSource.Website);
     public static Version Current => typeof(App).Assembly.GetName().Version!;
     public static string PublicKey
     {

@@ -32,8 +32,8 @@ public partial class UsbWindow
 
     private void Refresh()
     {
-        var missing = model.UsbState == UsbFallbackState.MissingInstall;
-        var repair = missing || model.UsbState == UsbFallbackState.MisconfiguredService;
+        var missing = model.UsbState == UsbFallbackState.MissingSupport;
+        var repair = missing || model.UsbState == UsbFallbackState.SupportNotReady;
         Heading.Text = repair
             ? "Set up USB"
             : model.UsbDevices.Count == 0 ? "Connect your cable" : "Finish on your iPhone";
@@ -57,9 +57,9 @@ public partial class UsbWindow
         InstallHint.Visibility = missing ? Visibility.Visible : Visibility.Collapsed;
         InstallHint.Text = storeLaunch switch
         {
-            AppleStoreLaunch.StoreOpened =>
+            AppleStoreLaunch.Store =>
                 "Select Get or Install in Microsoft Store, then open Apple Devices once. Checking automatically for USB support...",
-            AppleStoreLaunch.WebFallback =>
+            AppleStoreLaunch.Browser =>
                 "Finish installing from Apple's Microsoft Store page, then open Apple Devices once. Checking automatically for USB support...",
             AppleStoreLaunch.Failed =>
                 "Couldn't open Microsoft Store. Open it from Start and search for Apple Devices. An internet connection and permission to install apps are required.",
@@ -68,7 +68,7 @@ public partial class UsbWindow
         // Help shows for a misconfigured service, or for a missing install only after the store
         // failed to open.
         RepairButton.Visibility = repair
-            && (model.UsbState == UsbFallbackState.MisconfiguredService
+            && (model.UsbState == UsbFallbackState.SupportNotReady
                 || storeLaunch == AppleStoreLaunch.Failed)
             ? Visibility.Visible
             : Visibility.Collapsed;
@@ -83,7 +83,7 @@ public partial class UsbWindow
         {
             // Re-checks first so the store only opens if support is still missing at click time.
             await model.CheckUsbSetupAsync();
-            if (model.UsbState == UsbFallbackState.MissingInstall)
+            if (model.UsbState == UsbFallbackState.MissingSupport)
                 storeLaunch = AppleUsbSetup.OpenStore();
             Refresh();
         }
