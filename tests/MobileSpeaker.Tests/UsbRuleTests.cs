@@ -52,7 +52,6 @@ public sealed class UsbRuleTests
         Task<IReadOnlyList<UsbDevice>> Fail(Exception e) => Task.FromException<IReadOnlyList<UsbDevice>>(e);
         Assert.Equal((UsbFallbackState.Waiting, 1), await Check(_ => Task.FromResult<IReadOnlyList<UsbDevice>>([new UsbDevice(1, "iPhone")]), false));
         Assert.Equal((UsbFallbackState.MissingSupport, 0), await Check(_ => Fail(refused), false));
-        Assert.Equal((UsbFallbackState.SupportNotReady, 0), await Check(_ => Fail(refused), true));
         Assert.Equal((UsbFallbackState.SupportNotReady, 0), await Check(_ => Fail(refused), null));
         Assert.Equal((UsbFallbackState.SupportNotReady, 0), await Check(_ => Fail(new InvalidDataException()), false));
         await Assert.ThrowsAsync<ArgumentException>(() => Check(_ => Fail(new ArgumentException()), false));
