@@ -546,10 +546,13 @@ public sealed class WasapiLoopbackSource : IAudioSource, IAsyncDisposable
                 if (periodLease is not null) periodLease.FillSilence();
                 var now = AudioClock.Now;
                 // AudioClock ticks are 100 ns, so 20000000 is two seconds without a wakeup; a gap
-                // that long is treated as a suspend, and the throw ends this capture so the outer
+                // that long is treated as a suspend, and returning ends this capture so the outer
                 // loop reopens the device.
                 if (now - lastProgress > 20000000)
-                    throw new IOException("Audio paused during sleep.");
+                {
+                    log.Event("audio_paused_during_sleep", "");
+                    return;
+                }
                 lastProgress = now;
                 // Every 250 ms the loop checks that the default output has not moved and that the
                 // device is still active (state 1). The padding query brings device loss to the
