@@ -109,9 +109,9 @@ internal sealed class HeliosControlHost : IHeliosControlTarget, IAsyncDisposable
                 }
                 model.Mode = settings.Mode == "usb" ? ConnectionMode.Usb : ConnectionMode.Wifi;
                 model.OutputId = settings.OutputId;
-                // Parse is safe here only because wifi mode was validated above; a usb start with
-                // an address that does not parse would throw a FormatException at this point.
-                model.AdapterAddress = settings.NetworkAddress is null ? null : IPAddress.Parse(settings.NetworkAddress);
+                // Wifi mode was validated above; in usb mode the address is not used, so one that
+                // does not parse is left unset.
+                model.AdapterAddress = IPAddress.TryParse(settings.NetworkAddress, out var address) ? address : null;
                 model.Playback.Enabled = settings.LocalPlayback;
                 await model.StartSharingAsync();
                 // A cancel that arrives while StartSharingAsync is awaited is reported here, after

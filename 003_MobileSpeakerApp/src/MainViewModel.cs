@@ -161,6 +161,7 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
             UsbAvailable = true;
             UsbState = device.Item1;
             UsbDevices = device.Item2;
+            Changed(nameof(UsbAvailable));
             Changed(nameof(UsbState));
             Changed(nameof(UsbDevices));
         }

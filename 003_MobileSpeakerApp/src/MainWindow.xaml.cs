@@ -213,7 +213,9 @@ public partial class MainWindow : Window
       // listeners, so this is treated as a failed update and the current version stays.
       if (model.IsSharing) throw new InvalidOperationException("Sharing is active.");
       await ReleaseUpdater.LaunchHelperAsync(stage, updateLifetime.Token);
-      // mayClose is set before Close so ClosingAsync does not dispose the model a second time.
+      // The timer and power subscription are removed first, as in ClosingAsync. mayClose is set
+      // before Close so ClosingAsync does not dispose the model a second time.
+      networkTimer.Stop(); SystemEvents.PowerModeChanged -= PowerChanged;
       await model.DisposeAsync(); mayClose = true; Close();
     }
     catch (OperationCanceledException) { return; }
