@@ -166,7 +166,7 @@ public partial class MainWindow : Window
               ? "Couldn't open Microsoft Store. Open it from Start and search for Apple Devices." : "Finish installing Apple Devices, then open it once. We'll check again automatically.";
           Refresh(); return;
         }
-        if (action == UsbSetupAction.Repair) { if (!AppleUsbSetup.TryOpen("https://support.apple.com/102347")) setupMessage = "Open support.apple.com and search for Apple Mobile Device Service."; Refresh(); return; }
+        if (action == UsbSetupAction.Repair) { if (!AppleUsbSetup.TryOpen(AppleUsbSetup.RepairUri)) setupMessage = "Open support.apple.com and search for Apple Mobile Device Service."; Refresh(); return; }
         // Only Start falls through to the toggle below; every other guided action,
         // including None, ends here.
         if (action != UsbSetupAction.Start) return;

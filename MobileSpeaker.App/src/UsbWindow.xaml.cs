@@ -96,7 +96,7 @@ public partial class UsbWindow
     private void Repair_Click(object sender, RoutedEventArgs e)
     {
         // If the link can't be opened, the user is told how to find the page manually.
-        if (!AppleUsbSetup.TryOpen("https://support.apple.com/102347"))
+        if (!AppleUsbSetup.TryOpen(AppleUsbSetup.RepairUri))
             MessageBox.Show(this,
                 "Open support.apple.com and search for Apple Mobile Device Service.",
                 "Mobile Speaker");

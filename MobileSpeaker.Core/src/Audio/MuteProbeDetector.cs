@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using MobileSpeaker.Core.Protocol;
 
 namespace MobileSpeaker.Core.Audio;
 
@@ -22,7 +23,7 @@ public sealed class MuteProbeDetector
             double value = BinaryPrimitives.ReadInt16LittleEndian(stereo48k[offset..]) / 32768.0;
             // The phase runs from the block start, so each 480-sample block (10 ms) is measured on
             // its own.
-            double angle = 2 * Math.PI * Frequency * samples / 48000.0;
+            double angle = 2 * Math.PI * Frequency * samples / Wire.SampleRate;
             real += value * Math.Cos(angle);
             imaginary += value * Math.Sin(angle);
             if (++samples >= 480)

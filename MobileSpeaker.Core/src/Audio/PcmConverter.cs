@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using MobileSpeaker.Core.Protocol;
 using NAudio.Dsp;
 
 namespace MobileSpeaker.Core.Audio;
@@ -31,12 +32,12 @@ public sealed class PcmConverter
         format.Validate();
         this.format = format;
         (left, right) = Matrix(format.Channels, format.ChannelMask);
-        if (format.SampleRate != 48000)
+        if (format.SampleRate != Wire.SampleRate)
         {
             resampler = new();
             resampler.SetMode(true, 2, false, 64, 32);
             resampler.SetFeedMode(true);
-            resampler.SetRates(format.SampleRate, 48000);
+            resampler.SetRates(format.SampleRate, Wire.SampleRate);
         }
     }
     /// <summary>

@@ -68,7 +68,7 @@ public sealed partial class SharingServer : IAsyncDisposable
         {
             // The UDP socket is bound before the listener starts; if either fails, the transport
             // is torn down and never published, so a failed start leaves lan unchanged.
-            transport.Udp.Bind(new IPEndPoint(address, 49581));
+            transport.Udp.Bind(new IPEndPoint(address, Wire.AudioPort));
             transport.Listener.Start(backlog: 4);
         }
         catch
@@ -189,10 +189,10 @@ public sealed partial class SharingServer : IAsyncDisposable
                 var hello = await channel.ReadAsync(handshake.Token).ConfigureAwait(false);
                 // The limiter is checked before the code so a locked-out address is rejected even
                 // with the right code, and that attempt still counts as a failure.
-                if (hello.Type != 1 || !limiter.Allowed(ip, AudioClock.Now) || !Wire.ValidHello(hello.Payload, Code, transport is null ? "usb" : "udp"))
+                if (hello.Type != Wire.Hello || !limiter.Allowed(ip, AudioClock.Now) || !Wire.ValidHello(hello.Payload, Code, transport is null ? "usb" : "udp"))
                 {
                     limiter.Failed(ip, AudioClock.Now);
-                    await channel.WriteAsync(4, Wire.ErrorJson("bad_code"), handshake.Token).ConfigureAwait(false);
+                    await channel.WriteAsync(Wire.Error, Wire.ErrorJson("bad_code"), handshake.Token).ConfigureAwait(false);
                     return;
                 }
                 session = new Session(ip, channel, linked.Token, transport);
@@ -201,11 +201,11 @@ public sealed partial class SharingServer : IAsyncDisposable
                 {
                     // "stopped" when refused because the server is closing, otherwise "busy"
                     // because MaximumClients is reached.
-                    await channel.WriteAsync(4,
+                    await channel.WriteAsync(Wire.Error,
                         Wire.ErrorJson(Volatile.Read(ref disposed) == 0 ? "busy" : "stopped"), handshake.Token).ConfigureAwait(false);
                     return;
                 }
-                await channel.WriteAsync(2,
+                await channel.WriteAsync(Wire.Welcome,
                     transport is null
                         ? Wire.UsbWelcomeJson(Environment.MachineName)
                         : Wire.WelcomeJson(Environment.MachineName, session.Token),
@@ -266,7 +266,7 @@ public sealed partial class SharingServer : IAsyncDisposable
             var frame = await session.Channel.ReadAsync(session.Cancel.Token).ConfigureAwait(false);
             // Only empty pong frames are accepted, and each must answer an outstanding ping; an
             // unsolicited pong drives the counter negative and ends the session.
-            if (frame.Type != 6 || frame.Payload.Length != 0 || Interlocked.Decrement(ref session.AwaitingPong) < 0) { throw new InvalidDataException("Unexpected control frame."); }
+            if (frame.Type != Wire.Pong || frame.Payload.Length != 0 || Interlocked.Decrement(ref session.AwaitingPong) < 0) { throw new InvalidDataException("Unexpected control frame."); }
             Interlocked.Exchange(ref session.LastPong, AudioClock.Now);
         }
     }
@@ -280,7 +280,7 @@ public sealed partial class SharingServer : IAsyncDisposable
             // session.
             if (AudioClock.Now - Interlocked.Read(ref session.LastPong) >= TimeSpan.FromSeconds(6).Ticks) { throw new TimeoutException("Heartbeat expired."); }
             Interlocked.Increment(ref session.AwaitingPong);
-            await session.Channel.WriteAsync(5, ReadOnlyMemory<byte>.Empty, session.Cancel.Token).ConfigureAwait(false);
+            await session.Channel.WriteAsync(Wire.Ping, ReadOnlyMemory<byte>.Empty, session.Cancel.Token).ConfigureAwait(false);
         }
     }
 
@@ -335,7 +335,7 @@ public sealed partial class SharingServer : IAsyncDisposable
         using var deadline = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
         try
         {
-            await session.Channel.WriteAsync(4, Wire.ErrorJson(code), deadline.Token).ConfigureAwait(false);
+            await session.Channel.WriteAsync(Wire.Error, Wire.ErrorJson(code), deadline.Token).ConfigureAwait(false);
         }
         catch (Exception e) when (e is OperationCanceledException or IOException or ObjectDisposedException or SocketException) { }
     }
@@ -373,7 +373,7 @@ public sealed partial class SharingServer : IAsyncDisposable
 
     private sealed class LanTransport(IPAddress address, CancellationToken lifetime)
     {
-        public TcpListener Listener { get; } = new(address, 49580) { ExclusiveAddressUse = true };
+        public TcpListener Listener { get; } = new(address, Wire.ControlPort) { ExclusiveAddressUse = true };
         public CancellationTokenSource Cancel { get; } = CancellationTokenSource.CreateLinkedTokenSource(lifetime);
         public Socket Udp { get; } = new(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)
         {

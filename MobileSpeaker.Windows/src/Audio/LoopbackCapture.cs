@@ -1,5 +1,6 @@
 using MobileSpeaker.Core.Audio;
 using MobileSpeaker.Core.Diagnostics;
+using MobileSpeaker.Core.Protocol;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
@@ -30,7 +31,7 @@ internal static class MutedLoopbackProbe
             client = NativeAudio.Activate(device);
             NativeAudio.Check(client.Initialize(0, 0, 200 * 10000L, 0, mix, nint.Zero));
             NativeAudio.Check(client.GetBufferSize(out var frames));
-            var renderId = new Guid("F294ACFC-3146-4483-A7BF-ADDCA7C260E2");
+            var renderId = typeof(IAudioRenderClient).GUID;
             NativeAudio.Check(client.GetService(ref renderId, out var raw));
             render = (IAudioRenderClient)raw;
             NativeAudio.Check(render.GetBuffer(frames, out var pointer));
@@ -299,7 +300,7 @@ internal sealed class SharedPeriodLease : IDisposable
                 NativeAudio.EventCallback, minimum, mix, nint.Zero));
             NativeAudio.Check(lease.client.GetBufferSize(out lease.bufferFrames));
             NativeAudio.Check(lease.client.SetEventHandle(lease.Signal.SafeWaitHandle.DangerousGetHandle()));
-            var renderId = new Guid("F294ACFC-3146-4483-A7BF-ADDCA7C260E2");
+            var renderId = typeof(IAudioRenderClient).GUID;
             NativeAudio.Check(lease.client.GetService(ref renderId, out var raw));
             lease.render = (IAudioRenderClient)raw;
             lease.FillSilence();
@@ -628,7 +629,7 @@ public sealed class WasapiLoopbackSource : IAudioSource, IAsyncDisposable
                         // its input count at the device rate. For example, 4800 output frames
                         // against 4410 input frames at 44100 Hz gives 100 ms minus 100 ms, which
                         // is zero.
-                        var converterLatencyMs = converter.OutputFrames * 1000.0 / 48000 -
+                        var converterLatencyMs = converter.OutputFrames * 1000.0 / Wire.SampleRate -
                             converter.InputFrames * 1000.0 / format.SampleRate;
                         var outputFrame = AudioClock.TicksToFrames(
                             (long)qpc - timeline.Epoch + (long)(converterLatencyMs * 10000));

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using MobileSpeaker.Core.Protocol;
 
 namespace MobileSpeaker.Windows.Networking;
 
@@ -22,7 +23,7 @@ public static class FirewallSetup
         // chosen.
         var profile = publicProfile ? 4 : 2;
         // Protocol 6 is TCP on 49580 and 17 is UDP on 49581, giving exactly two rules per call.
-        return new[] { (6, 49580), (17, 49581) }.Select(p =>
+        return new[] { (6, Wire.ControlPort), (17, Wire.AudioPort) }.Select(p =>
             new FirewallRulePlan($"Mobile Speaker {id} {profile} {address} {p.Item2}", executable, address.ToString(), "LocalSubnet", profile, p.Item1, p.Item2)).ToArray();
     }
     public static void Apply(string executable, IPAddress address, bool publicProfile)
