@@ -139,10 +139,10 @@ public partial class App : Application
         }
         var win = new MainWindow(log, e.Args.Contains("--preview"));
         // This matches only when exactly two arguments are given and the first is the flag.
-        if (e.Args is [var switchFlag, var switchTarget] && switchFlag == "--update-ready")
+        if (e.Args is [var flag, var nonce] && flag == "--update-ready")
         {
             // Startup is confirmed only once the window has loaded.
-            win.Loaded += (_, _) => ReleaseUpdater.ConfirmStartup(switchTarget);
+            win.Loaded += (_, _) => ReleaseUpdater.ConfirmStartup(nonce);
         }
         win.Show();
     }

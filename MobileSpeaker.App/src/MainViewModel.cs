@@ -154,13 +154,13 @@ public sealed class MainViewModel : INotifyPropertyChanged, IAsyncDisposable
             // disposed. Either cancellation is swallowed below.
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(usbChecks.Token);
             deadline.CancelAfter(TimeSpan.FromSeconds(2));
-            var device = await Task.Run(async () => await UsbFallback.CheckSupportAsync(new UsbMuxClient().ListAsync, AppleUsbSetup.ServiceInstalled, deadline.Token));
+            var support = await Task.Run(async () => await UsbFallback.CheckSupportAsync(new UsbMuxClient().ListAsync, AppleUsbSetup.ServiceInstalled, deadline.Token));
             // A start or a transport close during the check bumps the generation, which makes this
             // result stale.
             if (disposed || generation != usbGeneration) return;
             UsbAvailable = true;
-            UsbState = device.Item1;
-            UsbDevices = device.Item2;
+            UsbState = support.State;
+            UsbDevices = support.Devices;
             Changed(nameof(UsbAvailable));
             Changed(nameof(UsbState));
             Changed(nameof(UsbDevices));

@@ -82,7 +82,7 @@ public partial class MainWindow : Window
     // The QR bitmap is sized in device pixels; dividing by the DPI scale and disabling stretch
     // keeps one module per physical pixel. At 150% scaling, a 300-pixel code is laid out at 200
     // units.
-    if (model.Qr is not null) { var d = VisualTreeHelper.GetDpi(this).DpiScaleX; QrImage.Width = model.Qr.PixelWidth / d; QrImage.Height = model.Qr.PixelHeight / d; QrImage.Stretch = Stretch.None; }
+    if (model.Qr is not null) { var scale = VisualTreeHelper.GetDpi(this).DpiScaleX; QrImage.Width = model.Qr.PixelWidth / scale; QrImage.Height = model.Qr.PixelHeight / scale; QrImage.Stretch = Stretch.None; }
     PairingTitle.Text = model.PairingTitle; PairingHint.Text = model.PairingHint; ShareButton.Content = model.ButtonText;
     // In guided mode the button runs the setup action instead, and stays disabled when there is
     // nothing to do or a step is already running.

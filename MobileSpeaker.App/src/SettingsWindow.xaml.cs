@@ -95,15 +95,15 @@ public partial class SettingsWindow : Window
             {
                 return;
             }
-            var started = new ProcessStartInfo(Environment.ProcessPath!)
+            var startInfo = new ProcessStartInfo(Environment.ProcessPath!)
             {
                 UseShellExecute = true,
                 Verb = "runas"
             };
-            started.ArgumentList.Add("--configure-firewall");
-            started.ArgumentList.Add(adapter.Address.ToString());
-            started.ArgumentList.Add(network);
-            using Process? _ = Process.Start(started);
+            startInfo.ArgumentList.Add("--configure-firewall");
+            startInfo.ArgumentList.Add(adapter.Address.ToString());
+            startInfo.ArgumentList.Add(network);
+            using Process? _ = Process.Start(startInfo);
         }
         catch (System.ComponentModel.Win32Exception)
         {

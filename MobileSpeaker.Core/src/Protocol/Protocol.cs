@@ -8,20 +8,20 @@ namespace MobileSpeaker.Core.Protocol;
 public readonly record struct ControlFrame(byte Type, byte[] Payload);
 public sealed class ControlChannel : IDisposable
 {
-    Stream s;readonly SemaphoreSlim writer;public ControlChannel(Stream stream){s=stream;writer=new(1,1);}
+    Stream stream;readonly SemaphoreSlim writer;public ControlChannel(Stream stream){this.stream=stream;writer=new(1,1);}
     public static async Task<ControlFrame> ReadAsync(Stream source,CancellationToken cancellationToken)
     {byte[] header=new byte[4];await source.ReadExactlyAsync(header,cancellationToken).ConfigureAwait(false);
         // The length prefix counts the type byte plus payload, so it is 1 to 4096; zero would
         // leave no type byte, and the cap bounds the allocation a peer can force.
         uint length=BinaryPrimitives.ReadUInt32BigEndian(header);if(length<1||length>4096)throw new InvalidDataException("Invalid control frame length.");
         byte[] body=new byte[(int)length];await source.ReadExactlyAsync(body,cancellationToken).ConfigureAwait(false);return new ControlFrame(body[0],body[1..]);}
-    public Task<ControlFrame> ReadAsync(CancellationToken token)=>ReadAsync(s,token);
+    public Task<ControlFrame> ReadAsync(CancellationToken token)=>ReadAsync(stream,token);
     public async Task WriteAsync(byte type,ReadOnlyMemory<byte> payload,CancellationToken token)
     {if(payload.Length>4095)throw new ArgumentOutOfRangeException(nameof(payload));await writer.WaitAsync(token).ConfigureAwait(false);
         // The semaphore keeps concurrent writers from interleaving frame bytes; the frame is built
         // whole and sent in one write, e.g. a 10-byte payload gives prefix 11 and a 15-byte
         // buffer.
-        try{byte[] f=new byte[5+payload.Length];BinaryPrimitives.WriteUInt32BigEndian(f,(uint)(payload.Length+1));f[4]=type;payload.CopyTo(f.AsMemory(5));await s.WriteAsync(f,token).ConfigureAwait(false);}
+        try{byte[] frame=new byte[5+payload.Length];BinaryPrimitives.WriteUInt32BigEndian(frame,(uint)(payload.Length+1));frame[4]=type;payload.CopyTo(frame.AsMemory(5));await stream.WriteAsync(frame,token).ConfigureAwait(false);}
         finally{writer.Release();}}
     /// <summary>
     /// Only the semaphore is disposed; the stream stays with whoever passed it in.
@@ -32,8 +32,8 @@ public sealed record SignedRelease(string Version,long Length,string Sha256)
 {
     public const long MaximumFileBytes=150L*1024*1024;
     public static SignedRelease Verify(byte[] manifest,byte[] signature,string publicKey)
-    {if(manifest.Length is>4096 or 0||signature.Length!=64)throw new InvalidDataException("Invalid release signature envelope.");using ECDsa e=ECDsa.Create();e.ImportFromPem(publicKey.AsSpan());if(e.KeySize!=256||!e.VerifyData(manifest,signature,HashAlgorithmName.SHA256,DSASignatureFormat.IeeeP1363FixedFieldConcatenation))throw new CryptographicException("Release signature is not trusted.");
-        using JsonDocument d=JsonDocument.Parse(manifest);var root=d.RootElement;if(root.ValueKind!=JsonValueKind.Object||root.EnumerateObject().Select(p=>p.Name).Distinct().Count()!=6||root.EnumerateObject().Count()!=6||root.GetProperty("app").GetString()!="MobileSpeaker"||root.GetProperty("platform").GetString()!="win-x64"||root.GetProperty("file").GetString()!="MobileSpeaker.exe")throw new InvalidDataException("Wrong release identity.");
+    {if(manifest.Length is>4096 or 0||signature.Length!=64)throw new InvalidDataException("Invalid release signature envelope.");using ECDsa key=ECDsa.Create();key.ImportFromPem(publicKey.AsSpan());if(key.KeySize!=256||!key.VerifyData(manifest,signature,HashAlgorithmName.SHA256,DSASignatureFormat.IeeeP1363FixedFieldConcatenation))throw new CryptographicException("Release signature is not trusted.");
+        using JsonDocument document=JsonDocument.Parse(manifest);var root=document.RootElement;if(root.ValueKind!=JsonValueKind.Object||root.EnumerateObject().Select(p=>p.Name).Distinct().Count()!=6||root.EnumerateObject().Count()!=6||root.GetProperty("app").GetString()!="MobileSpeaker"||root.GetProperty("platform").GetString()!="win-x64"||root.GetProperty("file").GetString()!="MobileSpeaker.exe")throw new InvalidDataException("Wrong release identity.");
         string version=root.GetProperty("version").GetString()??"",sha=root.GetProperty("sha256").GetString()??"";long length=root.GetProperty("length").GetInt64();if(!System.Version.TryParse(version,out var parsed)||parsed.Build<0||parsed.Revision!=-1||parsed.ToString()!=version||length is<1 or>MaximumFileBytes||sha.Length!=64||!sha.All(char.IsAsciiHexDigit))throw new InvalidDataException("Invalid release metadata.");return new(version,length,sha);
     }
     /// <summary>
@@ -61,9 +61,8 @@ public static class Wire
     public static bool ValidHello(ReadOnlySpan<byte> payload,string code,string expectedTransport="udp")
     {try
     {
-            var copy = payload.ToArray();
-            using JsonDocument d=JsonDocument.Parse(copy,new JsonDocumentOptions{MaxDepth=8});
-            var root=d.RootElement;
+            using JsonDocument document=JsonDocument.Parse(payload.ToArray(),new JsonDocumentOptions{MaxDepth=8});
+            var root=document.RootElement;
             if(root.ValueKind!=JsonValueKind.Object){return false;}
             HashSet<string> names=new(StringComparer.Ordinal);
             foreach(JsonProperty property in root.EnumerateObject())
@@ -76,22 +75,22 @@ public static class Wire
                 }
             }
             return root.TryGetProperty("protocol",out var protocol)
-                &&protocol.TryGetInt32(out int firmware)
-                &&firmware==1
-                &&root.TryGetProperty("code",out var haveValue)
-                &&haveValue.ValueKind==JsonValueKind.String
+                &&protocol.TryGetInt32(out int version)
+                &&version==1
+                &&root.TryGetProperty("code",out var sentCode)
+                &&sentCode.ValueKind==JsonValueKind.String
                 &&root.TryGetProperty("transport",out var transport)
                 &&transport.ValueKind==JsonValueKind.String
                 &&transport.GetString()==expectedTransport
                 &&root.TryGetProperty("client",out var client)
                 &&client.ValueKind==JsonValueKind.String
                 &&client.GetString()=="iPhone"
-                &&haveValue.GetString() is { } have
-                &&IsCode(have)
-                &&CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(have),Encoding.ASCII.GetBytes(code))
+                &&sentCode.GetString() is { } sent
+                &&IsCode(sent)
+                &&CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(sent),Encoding.ASCII.GetBytes(code))
                 ;
         }
-        catch(Exception ok)when(ok is JsonException or InvalidOperationException or FormatException){return false;}
+        catch(Exception e)when(e is JsonException or InvalidOperationException or FormatException){return false;}
     }
     public static byte[] WelcomeJson(string name,byte[] token)=>JsonSerializer.SerializeToUtf8Bytes(new{phone=1,sampleRate=SampleRate,channels=2,format="s16le",framesPerPacket=FramesPerPacket,udpPort=AudioPort,server=name[..Math.Min(80,name.Length)],token=Convert.ToHexStringLower(token)});
     public static byte[] ErrorJson(string code)=>JsonSerializer.SerializeToUtf8Bytes(new{error=code});

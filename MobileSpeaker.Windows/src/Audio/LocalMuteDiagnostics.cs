@@ -90,8 +90,7 @@ public static class LocalMuteDiagnostics
                 // restored.
                 foreach (var stall in new[] { false, true })
                 {
-                    var path = Environment.ProcessPath!;
-                    var startInfo = new ProcessStartInfo(path)
+                    var startInfo = new ProcessStartInfo(Environment.ProcessPath!)
                     {
                         UseShellExecute = false,
                         CreateNoWindow = true,

@@ -50,16 +50,16 @@ public sealed class UsbMuxClient : IUsbMuxClient
         {
             Dictionary<string, XElement> fields = Dictionary(entry);
             if (!fields.TryGetValue("Properties", out XElement? properties)) continue;
-            Dictionary<string, XElement> p = Dictionary(properties);
+            Dictionary<string, XElement> details = Dictionary(properties);
             // Only USB-attached devices with a parsable integer DeviceID are kept; other
             // connection types are skipped.
-            if (p.TryGetValue("ConnectionType", out XElement? t) && t.Name == "string" && t.Value == "USB" && fields.TryGetValue("DeviceID", out XElement? id) && id.Name == "integer" && int.TryParse(id.Value, System.Globalization.CultureInfo.InvariantCulture, out int number))
+            if (details.TryGetValue("ConnectionType", out XElement? connection) && connection.Name == "string" && connection.Value == "USB" && fields.TryGetValue("DeviceID", out XElement? id) && id.Name == "integer" && int.TryParse(id.Value, System.Globalization.CultureInfo.InvariantCulture, out int number))
             {
                 // The fallback number counts accepted devices, so skipped entries leave no gaps.
-                string deviceName = p.TryGetValue("DeviceName", out XElement? name) && name.Name == "string" ? name.Value : $"iPhone {devices.Count + 1}";
+                string deviceName = details.TryGetValue("DeviceName", out XElement? name) && name.Name == "string" ? name.Value : $"iPhone {devices.Count + 1}";
                 // Names are cut to 80 characters. A serial is kept only at 1 to 128 characters,
                 // otherwise null.
-                devices.Add(new(number, deviceName[..Math.Min(80, deviceName.Length)], p.TryGetValue("SerialNumber", out XElement? serial) && serial.Name == "string" && serial.Value is { Length: > 0 and <= 128 } ? serial.Value : null));
+                devices.Add(new(number, deviceName[..Math.Min(80, deviceName.Length)], details.TryGetValue("SerialNumber", out XElement? serial) && serial.Name == "string" && serial.Value is { Length: > 0 and <= 128 } ? serial.Value : null));
             }
         }
         return devices;
