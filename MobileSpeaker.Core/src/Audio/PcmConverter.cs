@@ -52,7 +52,7 @@ public sealed class PcmConverter
         if (frames > format.SampleRate / 2) throw new ArgumentException("Capture batch too large.");
         // Allows 32 frames of slack for resampler rounding: 480 frames at 44100 Hz give
         // ceil(522.4)+32 = 555.
-        int maxOut = (int)Math.Ceiling(frames * 48000.0 / format.SampleRate) + 32;
+        int maxOut = (int)Math.Ceiling((double)frames * Wire.SampleRate / format.SampleRate) + 32;
         if (output.Length < maxOut * 2) output = new float[maxOut * 2];
         float[] target = output; int offset = 0;
         // With a resampler, the mix is written into its own input buffer; otherwise straight into

@@ -43,7 +43,7 @@ internal static class MutedLoopbackProbe
                 // A quiet 997 Hz tone lasting 150 ms, followed by silence. At 48000 Hz it covers
                 // the first 7200 frames, and its amplitude of 0.005 keeps it barely audible if the
                 // mute fails.
-                var value = frame < format.SampleRate * 0.15 ? 0.005 * Math.Sin(2 * Math.PI * 997 * frame / format.SampleRate) : 0;
+                var value = frame < format.SampleRate * 0.15 ? 0.005 * Math.Sin(2 * Math.PI * MuteProbeDetector.Frequency * frame / format.SampleRate) : 0;
                 for (var channel = 0; channel < format.Channels; channel++)
                 {
                     var offset = frame * format.BlockAlign + (channel * sampleBytes);
